@@ -31,7 +31,7 @@ namespace KNmUbifiWCF
         public static ServiceHost Start(string address)
         {
             ServiceHost host = new ServiceHost(typeof(Service));
-            host.AddServiceEndpoint(typeof(IKNmUbifiWCF), new NetTcpBinding(SecurityMode.None), address);
+            host.AddServiceEndpoint(typeof(IKNmUbifiWCF), new NetTcpBinding(SecurityMode.Transport), address);
             host.Open();
             return host;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using Xunit;
@@ -166,17 +167,40 @@ namespace KNmUbifiBD.Tests
         }
 
         [Fact]
-        public void LostConnection_IsRetriedAfterLoggingInAgainOrReported()
+        public void LostConnection_IsReportedAndTheNextCallLogsInAgain()
         {
             Login();
             host.Close();
             host = KNmUbifiWCF.Service.Start(Address);
+            Assert.Throws<COMException>(() => Sql("select 5 as cinco"));
             Assert.Contains("<cinco>5</cinco>", Sql("select 5 as cinco"));
 
             host.Close();
             host = KNmUbifiWCF.Service.Start(Address);
             COMException e = Assert.Throws<COMException>(() => ubifi.BuscarFechaServidor());
             Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+        }
+
+        // Runs call with the channel's one-minute timeout cut to a second, so that it times out while the server still works.
+        private void TimeOut(Action call)
+        {
+            ((IContextChannel)typeof(KNmUbifi).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ubifi)).OperationTimeout = TimeSpan.FromSeconds(1);
+            COMException e = Assert.Throws<COMException>(() => call());
+            Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+        }
+
+        [Fact]
+        public void Timeout_AfterTheServerWrote_IsReportedAndNotSentAgain()
+        {
+            Login();
+            Sql("create table lenta(x)");
+            Sql("create trigger demora after insert on lenta begin select count(*) from (with recursive c(n) as (select 1 union all select n + 1 from c where n < 10000000) select n from c); end");
+            object data, owner = null;
+            string error;
+            int errors;
+            TimeOut(() => ubifi.EjecutarSQL(new object[] { "insert into lenta values (1)" }, out data, out error));
+            TimeOut(() => ubifi.AS_ApplyUpdates("lenta", "<NewDataSet><Table><x>2</x></Table></NewDataSet>", -1, out errors, ref owner));
+            Assert.Contains("<n>2</n>", Sql("select count(*) as n from lenta"));
         }
 
         [Fact]

@@ -85,8 +85,7 @@ namespace KNmUbifiBD
             catch (System.TimeoutException e)
             {
                 InicializaServer();
-                Object res = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return res != null ? res : System.DBNull.Value;
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -526,11 +525,7 @@ namespace KNmUbifiBD
             catch (System.TimeoutException e)
             {
                 InicializaServer();
-                object[] pDataInN = (object[])pDataIN;
-                object[] pDataOutN;
-                Int32 typeResult = com.EjecutarSQL(pDataInN, out pDataOutN, out pStError);
-                pDataOUT = pDataOutN;
-                return typeResult;
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {

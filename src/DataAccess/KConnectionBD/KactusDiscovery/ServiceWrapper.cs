@@ -9,7 +9,7 @@ namespace KactusDiscovery
         // valueA: the application server as host:port; valueB: the service's name.
         public ServiceWrapper(string valueA, string valueB)
         {
-            Channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), "net.tcp://" + valueA + "/" + valueB).CreateChannel();
+            Channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.Transport), "net.tcp://" + valueA + "/" + valueB).CreateChannel();
         }
     }
 }
