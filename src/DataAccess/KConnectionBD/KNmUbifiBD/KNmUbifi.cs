@@ -304,12 +304,12 @@ namespace KNmUbifiBD
             {
                 g_data_in = p_data_in;
                 object[] Data_in = (object[])p_data_in;
-                Int32 Json = 0;
+                Int32 Retorno = 0;
                 object[] Data_out;
-                Json = com.ProgramLogin(Data_in, out Data_out, out  p_txtError);
+                Retorno = com.ProgramLogin(Data_in, out Data_out, out  p_txtError);
                 p_data_out = Data_out;
 
-                return Json;
+                return Retorno;
             }
             catch (FaultException e)
             {
