@@ -155,9 +155,7 @@ namespace KNmUbifiBD
             }
             try
             {
-                object reccds;
-                reccds = com.AS_DataRequest(ProviderName, data);
-                return reccds;
+                return com.AS_DataRequest(ProviderName, data);
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -166,9 +164,7 @@ namespace KNmUbifiBD
             catch (System.ServiceModel.CommunicationException e)
             {
                 InicializaServer();
-                object reccds;
-                reccds = com.AS_DataRequest(ProviderName, data);
-                return reccds;
+                return com.AS_DataRequest(ProviderName, data);
             }
             catch (System.TimeoutException e)
             {
@@ -185,9 +181,7 @@ namespace KNmUbifiBD
         {
             try
             {
-                object reccds;
-                reccds = com.AS_GetProviderNames();
-                return reccds;
+                return com.AS_GetProviderNames();
             }
             catch (FaultException e)
             {
@@ -196,9 +190,7 @@ namespace KNmUbifiBD
             catch (CommunicationException e)
             {
                 InicializaServer();
-                object reccds;
-                reccds = com.AS_GetProviderNames();
-                return reccds;
+                return com.AS_GetProviderNames();
             }
             catch (System.TimeoutException e)
             {
@@ -214,9 +206,7 @@ namespace KNmUbifiBD
         {
             try
             {
-                object reccds;
-                reccds = com.AS_GetParams(ProviderName, ref OwnerData);
-                return reccds;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException e)
             {
@@ -225,9 +215,7 @@ namespace KNmUbifiBD
             catch (CommunicationException e)
             {
                 InicializaServer();
-                object reccds;
-                reccds = com.AS_GetParams(ProviderName, ref OwnerData);
-                return reccds;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (System.TimeoutException e)
             {
@@ -243,9 +231,7 @@ namespace KNmUbifiBD
         {
             try
             {
-                object reccds;
-                reccds = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return reccds;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException e)
             {
@@ -254,9 +240,7 @@ namespace KNmUbifiBD
             catch (CommunicationException e)
             {
                 InicializaServer();
-                object reccds;
-                reccds = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return reccds;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (System.TimeoutException e)
             {
@@ -317,13 +301,13 @@ namespace KNmUbifiBD
             }
             catch (CommunicationException e)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = e.Message;
                 return 0;
             }
             catch (System.TimeoutException e)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = e.Message;
                 return 0;
             }
@@ -453,8 +437,7 @@ namespace KNmUbifiBD
             try
             {
                 object[] pDataInN = (object[])pDataIN;
-                Int32 resultado = com.GenerarRMT(pDataInN);
-                return resultado;
+                return com.GenerarRMT(pDataInN);
             }
             catch (FaultException e)
             {
